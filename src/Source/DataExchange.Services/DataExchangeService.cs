@@ -996,17 +996,17 @@ namespace DataExchange.Services
                 shedulerPackets = null;
             }
 
-            if (exchangeManager != null)
-            {
-                exchangeManager.Dispose();
-                exchangeManager = null;
-            }
-
             if (publicator != null)
             {
                 publicator.SetPublished(false);
                 publicator.Dispose();
                 publicator = null;
+            }
+
+            if (exchangeManager != null)
+            {
+                exchangeManager.Dispose();
+                exchangeManager = null;
             }
         }
         #endregion [Public Properties]
