@@ -124,7 +124,7 @@ namespace SqlServerStandIn
                                 break;
                             default:
                                 // attention: acknowledged
-                                WriteDone(answer, 0xFD, 0x20, 0, 0);
+                                WriteDone(answer, 0x20, 0, 0);
                                 break;
                         }
                         Send(stream, answer.ToArray());
@@ -253,7 +253,7 @@ namespace SqlServerStandIn
             writer.Write(new byte[] { 0x01, 0x74, 0x00, 0x00, 0x04, (byte)(program.Length / 2) });
             writer.Write(program);
             writer.Write(new byte[] { 0x0F, 0x00, 0x07, 0xD0 });
-            WriteDone(answer, 0xFD, 0, 0, 0);
+            WriteDone(answer, 0, 0, 0);
             return database;
         }
 
@@ -328,7 +328,7 @@ namespace SqlServerStandIn
                 }
                 else
                 {
-                    WriteDone(answer, 0xFD, 0, 0, 0);
+                    WriteDone(answer, 0, 0, 0);
                 }
             }
             catch (Exception ex)
@@ -485,11 +485,11 @@ namespace SqlServerStandIn
                             }
                             rows++;
                         }
-                        WriteDone(answer, 0xFD, 0x11, 0xC1, rows);
+                        WriteDone(answer, 0x11, 0xC1, rows);
                     }
                     while (reader.NextResult());
                     int affected = reader.RecordsAffected;
-                    WriteDone(answer, 0xFD, affected >= 0 ? 0x10 : 0, 0xC3, Math.Max(affected, 0));
+                    WriteDone(answer, affected >= 0 ? 0x10 : 0, 0xC3, Math.Max(affected, 0));
                 }
             }
         }
@@ -558,12 +558,12 @@ namespace SqlServerStandIn
         }
 
         /// <summary>
-        /// Writes the DONE, DONEPROC or DONEINPROC token
+        /// Writes the DONE token
         /// </summary>
-        private static void WriteDone(MemoryStream answer, byte token, int status, int command, long rows)
+        private static void WriteDone(MemoryStream answer, int status, int command, long rows)
         {
             BinaryWriter writer = new BinaryWriter(answer);
-            writer.Write(token);
+            writer.Write((byte)0xFD);
             writer.Write((ushort)status);
             writer.Write((ushort)command);
             writer.Write(rows);
@@ -588,7 +588,7 @@ namespace SqlServerStandIn
             writer.Write(server);
             writer.Write((byte)0);
             writer.Write(0);
-            WriteDone(answer, 0xFD, 0x02, 0, 0);
+            WriteDone(answer, 0x02, 0, 0);
         }
         #endregion answers
     }

@@ -1,6 +1,5 @@
 namespace DataExchange.Versions
 {
-    using System.Reflection;
     using DataExchange.Root;
 
     /// <summary>
