@@ -17,7 +17,7 @@ sql -c "DO \$\$ BEGIN IF NOT EXISTS (SELECT FROM pg_roles WHERE rolname = 'datae
     CREATE ROLE dataexchange LOGIN PASSWORD 'dataexchange'; END IF; END \$\$;"
 for db in "${@:-dataexchange}"; do
     [ "$(sql -c "SELECT 1 FROM pg_database WHERE datname = '$db'")" = 1 ] || sql -c "CREATE DATABASE $db OWNER dataexchange"
-    PGPASSWORD=dataexchange psql -qAt -v ON_ERROR_STOP=1 -h 127.0.0.1 -U dataexchange -d "$db" \
+    PGPASSWORD=dataexchange PGOPTIONS="-c client_min_messages=warning" psql -qAt -v ON_ERROR_STOP=1 -h 127.0.0.1 -U dataexchange -d "$db" \
         -f src/DataExchange.Services/Database/DataExchange.sql -c "SELECT sp_DEInstallPosConfiguration()" >/dev/null
 done
 echo "PostgreSQL is ready: databases ${*:-dataexchange}"

@@ -74,7 +74,7 @@ namespace SqlServerStandIn
                         clientThread.Start();
                     }
                 }
-                catch (SocketException)
+                catch (Exception)
                 {
                     // listener stopped
                 }

@@ -5,6 +5,10 @@ namespace DataExchange.Services.Tests
     using System.Data;
     using System.Data.SqlClient;
     using System.IO;
+    using System.Net;
+    using System.Net.Sockets;
+    using System.Text;
+    using System.Threading;
     using DataExchange.Exchange;
     using DataExchange.Host;
     using DataExchange.Interfaces;
@@ -229,6 +233,72 @@ namespace DataExchange.Services.Tests
             Assert.Null(external.GetSqlConnectionByName("Broken"));
             Assert.NotEqual(0L, fixture.Sql("SELECT count(*) FROM DELog WHERE Message LIKE 'Could not obtain database connection. Connection name=[Broken]%'", null));
             Assert.Contains("Connection name=[Broken]", File.ReadAllText(Path.Combine(fixture.LogPath, "DataExchange.log")));
+        }
+
+        [Fact]
+        public void LoggedErrorIsMailedWhileMailToIsSet()
+        {
+            TcpListener smtp = new TcpListener(IPAddress.Loopback, 0);
+            smtp.Start();
+            StringBuilder received = new StringBuilder();
+            Thread server = new Thread(delegate()
+            {
+                try
+                {
+                    while (true)
+                    {
+                        using (TcpClient client = smtp.AcceptTcpClient())
+                        using (StreamReader reader = new StreamReader(client.GetStream()))
+                        using (StreamWriter writer = new StreamWriter(client.GetStream()))
+                        {
+                            writer.AutoFlush = true;
+                            writer.Write("220 test\r\n");
+                            bool data = false;
+                            string line;
+                            while ((line = reader.ReadLine()) != null && !line.StartsWith("QUIT"))
+                            {
+                                lock (received)
+                                {
+                                    received.AppendLine(line);
+                                }
+                                if (!data || line == ".")
+                                {
+                                    data = line.StartsWith("DATA");
+                                    writer.Write(data ? "354 go on\r\n" : "250 OK\r\n");
+                                }
+                            }
+                            writer.Write("221 bye\r\n");
+                        }
+                    }
+                }
+                catch (Exception)
+                {
+                    // listener stopped
+                }
+            });
+            server.IsBackground = true;
+            server.Start();
+            try
+            {
+                fixture.Settings["DEMailServer"] = "127.0.0.1:" + ((IPEndPoint)smtp.LocalEndpoint).Port;
+                fixture.Service.GetSiteCode(Guid.NewGuid());
+                lock (received)
+                {
+                    Assert.Equal(0, received.Length);
+                }
+                fixture.Settings["DEMailTo"] = "shop@example.com";
+                fixture.Service.GetSiteCode(Guid.NewGuid());
+            }
+            finally
+            {
+                fixture.Settings.Remove("DEMailTo");
+                smtp.Stop();
+            }
+            lock (received)
+            {
+                Assert.Contains("RCPT TO:<shop@example.com>", received.ToString());
+                Assert.Contains("Cannot find site configuration!", received.ToString());
+            }
         }
 
         /// <summary>
