@@ -408,16 +408,11 @@ namespace SqlServerStandIn
                     break;
                 case 0x26:
                 case 0x24:
-                case 0x68:
                     length = request[position + 1];
                     position += 2;
                     if (length == 16)
                     {
                         result = new Guid(new ReadOnlySpan<byte>(request, position, 16));
-                    }
-                    else if (type == 0x68 && length == 1)
-                    {
-                        result = request[position] != 0;
                     }
                     else if (length == 1)
                     {
@@ -495,7 +490,7 @@ namespace SqlServerStandIn
         }
 
         /// <summary>
-        /// Gets the TYPE_INFO of the column type: int, smallint, bigint, bit, uniqueidentifier, else nvarchar(max)
+        /// Gets the TYPE_INFO of the column type: int, smallint, bigint, uniqueidentifier, else nvarchar(max)
         /// </summary>
         private static byte[] TypeInfo(Type type)
         {
@@ -510,10 +505,6 @@ namespace SqlServerStandIn
             if (type == typeof(long))
             {
                 return new byte[] { 0x26, 8 };
-            }
-            if (type == typeof(bool))
-            {
-                return new byte[] { 0x68, 1 };
             }
             if (type == typeof(Guid))
             {
@@ -550,8 +541,7 @@ namespace SqlServerStandIn
             }
             else
             {
-                byte[] data = value is Guid ? ((Guid)value).ToByteArray() : value is bool ? new byte[] { (byte)((bool)value ? 1 : 0) } :
-                    value is short ? BitConverter.GetBytes((short)value) : value is int ? BitConverter.GetBytes((int)value) : BitConverter.GetBytes((long)value);
+                byte[] data = value is Guid ? ((Guid)value).ToByteArray() : value is short ? BitConverter.GetBytes((short)value) : value is int ? BitConverter.GetBytes((int)value) : BitConverter.GetBytes((long)value);
                 writer.Write((byte)data.Length);
                 writer.Write(data);
             }
