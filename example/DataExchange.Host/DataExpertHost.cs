@@ -203,7 +203,7 @@ namespace DataExchange.Host
         private bool IsConfigurationListEnabled(string configListStr, string[] configurations)
         {
             char[] separators = { ';', ',' };
-            string[] enabled = configurations != null ? configurations : (GetAppSetting("Configurations") ?? string.Empty).Split(separators, StringSplitOptions.RemoveEmptyEntries);
+            string[] enabled = configurations != null ? configurations : (GetAppSetting("Configurations") ?? string.Empty).Split(separators, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
             string[] wanted = (configListStr ?? string.Empty).Split(separators, StringSplitOptions.RemoveEmptyEntries);
             bool result = wanted.Length == 0;
             foreach (string configuration in wanted)

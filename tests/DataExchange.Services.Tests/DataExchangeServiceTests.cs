@@ -96,6 +96,11 @@ namespace DataExchange.Services.Tests
         [Fact]
         public void RegisterSiteForConnectionAddsSiteOnThatDatabaseOnly()
         {
+            // the first call on the connection, whose sites are not loaded yet, adds the site too
+            Guid first = Guid.NewGuid();
+            fixture.Service.RegisterSiteForConnection(first, "Remote");
+            Assert.True(fixture.Service.GetSiteID(first, "Remote") > 0);
+
             Guid site = Guid.NewGuid();
             Assert.Equal(-1, fixture.Service.GetSiteID(site, "Remote"));
             fixture.Service.RegisterSiteForConnection(site, "Remote");
@@ -147,6 +152,23 @@ namespace DataExchange.Services.Tests
             fixture.Service.ResumeDataExchange();
             Assert.Equal(1, ServiceFixture.Channels(fixture.Host, fixture.SiteRowId));
             Assert.True(ExchangeManager.Current.IsClientDataExchangeEnabled);
+
+            // a sheduler's tick, that fails on the database, is logged and the service goes on
+            fixture.Service.SuspendDataExchange();
+            fixture.Sql("ALTER TABLE DETask RENAME TO DETaskHidden", null);
+            try
+            {
+                fixture.Service.ResumeDataExchange();
+                for (int i = 0; i < 50 && (long)fixture.Sql("SELECT count(*) FROM DELog WHERE Message LIKE '%UpdateTaskList%'", null) == 0; i++)
+                {
+                    Thread.Sleep(100);
+                }
+                Assert.NotEqual(0L, fixture.Sql("SELECT count(*) FROM DELog WHERE Message LIKE '%UpdateTaskList%'", null));
+            }
+            finally
+            {
+                fixture.Sql("ALTER TABLE DETaskHidden RENAME TO DETask", null);
+            }
 
             fixture.Service.GetService("IDataExchangeService.SuspendDataExchange", null);
             Assert.Equal(0, ServiceFixture.Channels(fixture.Host, fixture.SiteRowId));
@@ -220,6 +242,8 @@ namespace DataExchange.Services.Tests
             Assert.False(external.IsConfigurationListEnabled("HOS", null));
             try
             {
+                fixture.Settings["Configurations"] = "HOS, POS";
+                Assert.True(external.IsConfigurationListEnabled("POS", null));
                 fixture.Settings["DETransactionIsolationLevel"] = "serializable";
                 Assert.Equal("serializable", IsolationLevel(external));
                 fixture.Settings["DETransactionIsolationLevel"] = "NO SUCH LEVEL";
@@ -228,11 +252,13 @@ namespace DataExchange.Services.Tests
             finally
             {
                 fixture.Settings["DETransactionIsolationLevel"] = "READ COMMITTED";
+                fixture.Settings["Configurations"] = "POS";
             }
 
             Assert.Null(external.GetSqlConnectionByName("Broken"));
             Assert.NotEqual(0L, fixture.Sql("SELECT count(*) FROM DELog WHERE Message LIKE 'Could not obtain database connection. Connection name=[Broken]%'", null));
             Assert.Contains("Connection name=[Broken]", File.ReadAllText(Path.Combine(fixture.LogPath, "DataExchange.log")));
+            Assert.DoesNotContain("Password=", File.ReadAllText(Path.Combine(fixture.LogPath, "DataExchange.log")));
         }
 
         [Fact]

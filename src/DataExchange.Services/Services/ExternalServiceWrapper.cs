@@ -200,7 +200,7 @@ namespace DataExchange.Services
             }
             catch (Exception ex)
             {
-                Types.DataExchangeServiceProvider.GlobalDataExchangeService.DataExchangeLogger.LogError(this, String.Format("Could not obtain database connection. Connection name=[{0}]; Connection string=[{1}];", connectionName, connectionString));
+                Types.DataExchangeServiceProvider.GlobalDataExchangeService.DataExchangeLogger.LogError(this, String.Format("Could not obtain database connection. Connection name=[{0}];", connectionName));
                 Types.DataExchangeServiceProvider.GlobalDataExchangeService.DataExchangeLogger.LogException(this, ex);
                 if (result != null)
                 {

@@ -3,6 +3,7 @@ namespace DataExchange.Sheduler
     using System;
     using System.Threading;
     using DataExchange.Tasks;
+    using DataExchange.Types;
 
     /// <summary>
     /// Sheduler of the data exchange: reloads the task list on a timer, between StartShedule and StopShedule
@@ -58,7 +59,14 @@ namespace DataExchange.Sheduler
                 {
                     timer = new Timer(delegate(object state)
                     {
-                        OnShedule();
+                        try
+                        {
+                            OnShedule();
+                        }
+                        catch (Exception ex)
+                        {
+                            DataExchangeServiceProvider.GlobalDataExchangeService.DataExchangeLogger.LogException(this, ex);
+                        }
                     }, null, 0, shedulePeriod);
                 }
             }

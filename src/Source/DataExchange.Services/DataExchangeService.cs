@@ -472,7 +472,7 @@ namespace DataExchange.Services
             bool checkNeeded = false;
             lock (syncObjExternalSitesConfig)
             {
-                checkNeeded = externalSitesConfigurations.ContainsKey(connectionName) &&
+                checkNeeded = !externalSitesConfigurations.ContainsKey(connectionName) ||
                               (externalSitesConfigurations[connectionName].Select(
                                   string.Format("{0}='{1}'", strSiteIdentifierColumnName, guid)).Length <= 0);
             }
@@ -798,7 +798,14 @@ namespace DataExchange.Services
                     timerUpdateTransportInfo = null;
                 }
 
-                exchangeManager.UpdateTransportInformation(true);
+                try
+                {
+                    exchangeManager.UpdateTransportInformation(true);
+                }
+                catch (Exception ex)
+                {
+                    DataExchangeLogger.LogException(this, ex);
+                }
             }, null, 600000, 600000);
 
             // initialize publication
