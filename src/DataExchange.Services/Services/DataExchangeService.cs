@@ -522,7 +522,7 @@ namespace DataExchange.Services
                         versionName = versions[i];
                         IVersionRoot versionRoot = EntryPoint.Root.VersionManager.GetVersionRoot(versions[i]);
                         if (versionRoot != null)
-                            ((IServiceProvider)versionRoot).GetService("IDataExchangeService.SuspendDataExchange", null, new object[0]);
+                            ((IServiceProvider)versionRoot).GetService("IDataExchangeService.SuspendDataExchange", null);
                     }
                 }
             }
@@ -567,7 +567,7 @@ namespace DataExchange.Services
                         versionName = versions[i];
                         IVersionRoot versionRoot = EntryPoint.Root.VersionManager.GetVersionRoot(versions[i]);
                         if (versionRoot != null)
-                            ((IServiceProvider)versionRoot).GetService("IDataExchangeService.ResumeDataExchange", null, new object[0]);
+                            ((IServiceProvider)versionRoot).GetService("IDataExchangeService.ResumeDataExchange", null);
                     }
                 }
             }
@@ -660,7 +660,7 @@ namespace DataExchange.Services
             }
             catch (Exception ex)
             {
-                DataExchangeLogger.LogError(this, string.Format("Exception during storing custom data for task {0}!", taskCode), taskCode, new object[0]);
+                DataExchangeLogger.LogError(this, string.Format("Exception during storing custom data for task {0}!", taskCode), taskCode);
                 DataExchangeLogger.LogException(this, ex);
             }
             return result;
@@ -833,7 +833,7 @@ namespace DataExchange.Services
         {
             get
             {
-                if ((this.siteCode.Trim().Length <= 0))
+                if (this.siteCode.Trim().Length <= 0)
                 {
                     try
                     {
