@@ -18,7 +18,7 @@ namespace DataExchange.Services.Tests
     using IServiceProvider = DataExchange.Root.IServiceProvider;
 
     /// <summary>
-    /// The jobs of the service, through the host stand-in on the SQL Server stand-in and PostgreSQL
+    /// Tests of the service, through the host stand-in on the SQL Server stand-in and PostgreSQL
     /// </summary>
     [Collection("Service")]
     public class DataExchangeServiceTests
